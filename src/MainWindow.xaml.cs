@@ -111,11 +111,12 @@ namespace OneCommanderUpdater
 						sze.ExtractArchive(dir);
 					}
 				}
-				catch (Exception)
+				catch (Exception ex)
 				{
-					// If something goes wrong, delete archive before starting OC so updater is not starting again 
+					// If something goes wrong, tell the user and delete archive before starting OC so updater is not starting again 
 					Dispatcher?.BeginInvoke(new Action(() =>
 					{
+						MessageBox.Show("Unable to unpack the update." + Environment.NewLine + ex.Message);
 						try
 						{
 							File.Delete(_archiveFullPath);
@@ -203,7 +204,7 @@ namespace OneCommanderUpdater
 
 		internal static async Task<string> GetLatestVersionNumber(bool getVersionAhead = false)
 		{
-			var url = new Uri("https://updates.example/versionahead.txt");
+			var url = new Uri("https://updates.example/" + (getVersionAhead ? "versionahead.txt" : "version.txt"));
 			try
 			{
 				// Checking Version
