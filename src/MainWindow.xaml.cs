@@ -156,7 +156,7 @@ namespace OneCommanderUpdater
 			Dispatcher?.BeginInvoke(new Action(() =>
 			{
 				pb.Value = e.PercentDone;
-			}), DispatcherPriority.Background, new object[] { });
+			}), DispatcherPriority.Background);
 		}
 
 		void StartOC()
